@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class NetworkedBullets : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}
