@@ -291,7 +291,7 @@ public class NetworkedARManager : Photon.PunBehaviour
         base.OnPhotonPlayerConnected(newPlayer);
         if (PhotonNetwork.isMasterClient && newPlayer != PhotonNetwork.player && lastWorldMapBytes != null && lastWorldMapBytes.Length > 0)
         {
-            photonView.RPC("ReceiveSerializedARWorldMap", newPlayer, new object[] {lastWorldMapBytes});
+            photonView.RPC("HandleSerializedWorldMapping", newPlayer, new object[] {lastWorldMapBytes});
         }
     }
 
@@ -440,6 +440,7 @@ public class NetworkedARManager : Photon.PunBehaviour
         action();
     }
 
+    [PunRPC]
     private void HandleSerializedWorldMapping(byte[] byteArray)
     {
         if (byteArray != null && byteArray.Length > 0)

@@ -1,0 +1,7 @@
+public enum E_NAV_GROUP
+{
+    HUMAN,
+    SMALL,
+    MEDIUM,
+    LARGE
+}
