@@ -128,9 +128,10 @@ public class Device
         float angle = frame * 2 * MathF.PI / MappedAt;
         Camera(tracking ? ARTrackingState.ARTrackingStateNormal : ARTrackingState.ARTrackingStateLimited, mapping, new Vector3(2 * MathF.Cos(angle), 1.5f, 2 * MathF.Sin(angle)));
         frame++;
-        if (Hud() != hud)
+        var now = Hud();
+        if (now != hud)
         {
-            hud = Hud();
+            hud = now;
             Debug.Log("HUD: " + hud);
         }
     }
