@@ -61,9 +61,6 @@ public static class Program
         foreach (var device in new[] { master, client, late })
         {
             device.Do(() => device.session.GetCurrentWorldMapAsync(map => Debug.LogFormat("session's map: center {0} extent {1}", map.center, map.extent)));
-        }
-        foreach (var device in new[] { master, client, late })
-        {
             device.engine.Quit();
         }
     }

@@ -29,6 +29,9 @@ public class Room(string name)
     internal readonly List<PhotonPlayer> players = new List<PhotonPlayer>();
 
     public string Name { get { return name; } }
+
+    // The first player in; when the master leaves, the next.
+    internal PhotonPlayer master { get { return players[0]; } }
 }
 
 public class PhotonPlayer
@@ -70,7 +73,7 @@ public class PhotonHandler : MonoBehaviour
         }
     }
 
-    // The app quits: its player leaves; an empty room is dropped, and the next player becomes master.
+    // The app quits: its player leaves, and an empty room is dropped.
     private void OnDestroy()
     {
         var client = PhotonNetwork.client;
@@ -96,7 +99,7 @@ public static class PhotonNetwork
     public static PhotonPlayer[] playerList { get { return inRoom ? client.room.players.ToArray() : new PhotonPlayer[0]; } }
     public static PhotonPlayer player { get { return client.player; } }
     public static Room room { get { return client.room; } }
-    public static bool isMasterClient { get { return inRoom && client.room.players[0] == client.player; } }
+    public static bool isMasterClient { get { return inRoom && client.room.master == client.player; } }
 
     public static bool ConnectToRegion(CloudRegionCode region, string gameVersion)
     {
@@ -139,7 +142,7 @@ public class PhotonView : Component
 
     public void RPC(string methodName, PhotonTargets target, params object[] parameters)
     {
-        RPC(methodName, PhotonNetwork.room.players[0], parameters);
+        RPC(methodName, PhotonNetwork.room.master, parameters);
     }
 
     // Calls the [PunRPC] method of that name on the object of the view with this viewID on the target's device.
