@@ -223,7 +223,7 @@ public class NetworkedARManager : Photon.PunBehaviour
 
     private void CheckWorldMapStatus(UnityARCamera cam)
     {
-        if (cam.worldMappingStatus != _worldMappingStatus)
+        if (cam.worldMappingStatus != _worldMappingStatus || (!_hasMapping && PhotonNetwork.isMasterClient && cam.worldMappingStatus == ARWorldMappingStatus.ARWorldMappingStatusMapped))
         {
             UpdateWorldMapDebugUI(cam.worldMappingStatus);
             _worldMappingStatus = cam.worldMappingStatus;

@@ -105,14 +105,14 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A4_AMapMappedBeforeTrackingWasEverNormalShowsNoTransmitButton()
+    public void A4_AMapMappedBeforeTrackingWasEverNormalShowsTheTransmitButtonOnceItIs()
     {
         var master = Start("master", true);
         Device.Play(() => master.Text("networkRoleText") == "master", master);
         master.Camera(ARTrackingState.ARTrackingStateLimited, ARWorldMappingStatus.ARWorldMappingStatusMapped);
-        master.Camera(ARTrackingState.ARTrackingStateNormal, ARWorldMappingStatus.ARWorldMappingStatusMapped);
-        Assert.Equal("ARWorldMappingStatusMapped", master.Text("worldmapStatusText"));
         Assert.False(master.Shown("transmitButton"));
+        master.Camera(ARTrackingState.ARTrackingStateNormal, ARWorldMappingStatus.ARWorldMappingStatusMapped);
+        Assert.True(master.Shown("transmitButton"));
     }
 
     [Fact]
