@@ -18,7 +18,7 @@ public class NavTests : IDisposable
     }
 
     [Fact]
-    public void N1_EachGroupWalksItsAreasFromTheProjectSettings()
+    public void EachGroupWalksItsAreasFromTheProjectSettings()
     {
         int human = 1 << 3, small = 1 << 4, medium = 1 << 5, large = 1 << 6;
         Assert.Equal(human | small | medium | large, NavMeshHandler.AreaMask(E_NAV_GROUP.HUMAN));
@@ -28,7 +28,7 @@ public class NavTests : IDisposable
     }
 
     [Fact]
-    public void N2_TheBakedNavMeshIsRegisteredWhenTheSceneStarts()
+    public void TheBakedNavMeshIsRegisteredWhenTheSceneStarts()
     {
         NavMeshHit hit;
         Assert.False(NavMeshHandler.SamplePosition(roomA, out hit, 1, E_NAV_GROUP.HUMAN));
@@ -37,7 +37,7 @@ public class NavTests : IDisposable
     }
 
     [Fact]
-    public void N3_SamplePositionFindsTheNearestPointOfTheGroupsAreasWithinMaxDistance()
+    public void SamplePositionFindsTheNearestPointOfTheGroupsAreasWithinMaxDistance()
     {
         engine.Frame(1f / 30);
         NavMeshHit hit;
@@ -51,7 +51,7 @@ public class NavTests : IDisposable
     }
 
     [Fact]
-    public void N4_OnlyGroupsThatMayUseTheCorridorGetAPathFromRoomToRoom()
+    public void OnlyGroupsThatMayUseTheCorridorGetAPathFromRoomToRoom()
     {
         engine.Frame(1f / 30);
         var path = new NavMeshPath();
@@ -65,7 +65,7 @@ public class NavTests : IDisposable
     }
 
     [Fact]
-    public void N5_TheAgentChasesItsTargetEveryFrame()
+    public void TheAgentChasesItsTargetEveryFrame()
     {
         engine.Frame(1f / 30);
         var target = Scenes.Get<Transform>(navTest, "target");

@@ -51,7 +51,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A1_BothDevicesJoinTheRoomTheFirstAsMaster()
+    public void BothDevicesJoinTheRoomTheFirstAsMaster()
     {
         var devices = Pair();
         devices[0].Do(() => Assert.True(PhotonNetwork.isMasterClient));
@@ -60,7 +60,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A2_TheNetworkHudShowsStateCountAndRole()
+    public void TheNetworkHudShowsStateCountAndRole()
     {
         var master = Start("master");
         Device.Play(() => master.Text("networkRoleText") == "master", master);
@@ -74,7 +74,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A3_ThePlaceButtonFollowsTrackingAndOnlyTheClientShowsTrackingTexts()
+    public void ThePlaceButtonFollowsTrackingAndOnlyTheClientShowsTrackingTexts()
     {
         var devices = Pair();
         Device master = devices[0], client = devices[1];
@@ -92,7 +92,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A4_TheTransmitButtonShowsOnlyOnTheMasterOnceMappedAndCalibrated()
+    public void TheTransmitButtonShowsOnlyOnTheMasterOnceMappedAndCalibrated()
     {
         var devices = Pair();
         var master = devices[0];
@@ -105,7 +105,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A4_AMapMappedBeforeTrackingWasEverNormalShowsTheTransmitButtonOnceItIs()
+    public void AMapMappedBeforeTrackingWasEverNormalShowsTheTransmitButtonOnceItIs()
     {
         var master = Start("master", true);
         Device.Play(() => master.Text("networkRoleText") == "master", master);
@@ -116,7 +116,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A5_A6_TheMapArrivesWholeInChunksAndTheClientsSessionRunsWithIt()
+    public void TheMapArrivesWholeInChunksAndTheClientsSessionRunsWithIt()
     {
         var devices = Pair();
         Device master = devices[0], client = devices[1];
@@ -135,7 +135,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A5_ASecondPressWithinFiveSecondsSendsNothing()
+    public void ASecondPressWithinFiveSecondsSendsNothing()
     {
         var devices = Pair();
         var master = devices[0];
@@ -150,7 +150,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A7_APlayerWhoJoinsLaterGetsTheLastMap()
+    public void APlayerWhoJoinsLaterGetsTheLastMap()
     {
         var master = Start("master", true);
         MapAndTransmit(master);
@@ -159,10 +159,10 @@ public class SharingTests : IDisposable
         Assert.Equal(LastMap(master), late.session.configuration.worldMap.SerializeToByteArray());
     }
 
-    // A8: transfer errors
+    // Transfer errors
 
     [Fact]
-    public void A8_AStartWithAWrongChunkSizeIsRejected()
+    public void AStartWithAWrongChunkSizeIsRejected()
     {
         var devices = Pair();
         Rpc(devices, "StartBytesTransmission", 7, 1000, 500);
@@ -172,7 +172,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A8_ATransferWhoseSenderStopsIsDroppedAfterFiveSecondsWithoutLoading()
+    public void ATransferWhoseSenderStopsIsDroppedAfterFiveSecondsWithoutLoading()
     {
         var devices = Pair();
         var client = devices[1];
@@ -187,7 +187,7 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
-    public void A8_BytesThatAreNoMapAreNotLoaded()
+    public void BytesThatAreNoMapAreNotLoaded()
     {
         var devices = Pair();
         Rpc(devices, "HandleSerializedWorldMapping", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 });
